@@ -7,7 +7,6 @@ using BepInEx;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI;
-using Landfall.TABS.AI.Behaviors;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -463,7 +463,7 @@ namespace BrivaTix
         }
 
         /// <summary>读 keyIndex 之后第一个冒号后面的数字；读不到返回 0。</summary>
-        static float ReadFloatAfter(string text, int keyIndex)
+        static double ReadFloatAfter(string text, int keyIndex)
         {
             // A missing key, a missing colon and an unreadable value all return 0, so callers
             // cannot tell them from a real 0.
@@ -488,10 +488,10 @@ namespace BrivaTix
                 while (IsDigitAt(text, i)) i++;
             }
 
-            float v;
+            double v;
             // The invariant culture keeps "." as the decimal point under any system locale. For
             // example, "-1.5e2" gives -150.
-            if (!float.TryParse(text.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+            if (!double.TryParse(text.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                 return 0f;
             return v;
         }
@@ -506,9 +506,9 @@ namespace BrivaTix
             if (end < 0) return Vector3.zero;
             string sub = text.Substring(brace, end - brace + 1);
             return new Vector3(
-                ReadFloatAfter(sub, sub.IndexOf("\"x\"", StringComparison.Ordinal)),
-                ReadFloatAfter(sub, sub.IndexOf("\"y\"", StringComparison.Ordinal)),
-                ReadFloatAfter(sub, sub.IndexOf("\"z\"", StringComparison.Ordinal)));
+                (float)ReadFloatAfter(sub, sub.IndexOf("\"x\"", StringComparison.Ordinal)),
+                (float)ReadFloatAfter(sub, sub.IndexOf("\"y\"", StringComparison.Ordinal)),
+                (float)ReadFloatAfter(sub, sub.IndexOf("\"z\"", StringComparison.Ordinal)));
         }
 
         static int[] ReadIntArray(string text, string key)
