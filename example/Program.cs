@@ -24,7 +24,7 @@ namespace BrivaTix.Example
             for (int i = 0; i < enemies; i++)
             {
                 float a = i * Mathf.PI * 2f / enemies;
-                Host.Spawn(Host.EnemyBlueprint(), new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 12f, Team.Blue);
+                Host.Spawn(Host.EnemyBlueprint(), new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 45f, Team.Blue);
             }
             Host.Frames(1f);
             Host.States.EnterBattleState();

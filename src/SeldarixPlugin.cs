@@ -99,6 +99,7 @@ namespace BrivaTix
             Log = Logger;
             ResolveGameDir();
             SeldarixResources.EnsureExtracted();
+            SeldarixAssets.SetExternalDir(SeldarixResources.Dir());
 
             cfgSound = Config.Bind("音效", "来源", "宙斯",
                 "宙斯 / 无尽深渊 / 原生");

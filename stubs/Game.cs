@@ -96,8 +96,10 @@ namespace Landfall.TABS
         public GameObject LeftWeapon, RightWeapon;
         public float VoicePitch = 1f;
         public UnityEngine.Object voiceBundle;
+#pragma warning disable CS0169 // 游戏按名字反射读写的私有字段
         private string vocalRef, deathRef;
         private AudioPathData vocalPathData, deathPathData;
+#pragma warning restore CS0169
         public GameObject[] m_props = new GameObject[0];
         public PropItemData[] m_propData = new PropItemData[0];
         private DatabaseID[] m_propDatabaseIds = new DatabaseID[0];

@@ -14,7 +14,9 @@ namespace BrivaTix.Tests
     public static class Game
     {
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "brivatix-tests-" + Environment.ProcessId);
-        public static UnitBlueprint Ours { get; private set; }
+        public static UnitBlueprint Ours => SLMATool.SLMADic["怨念V2"] as UnitBlueprint;
+        public static string Plugins => Path.Combine(Dir, "BepInEx", "plugins");
+        public static string Config => Path.Combine(Dir, "BepInEx", "config", "seldarix.tabs.mod.cfg");
 
         /// <summary>测试程序集一加载就把游戏和插件起好，测试方法才找得到插件的类型。</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -22,8 +24,36 @@ namespace BrivaTix.Tests
         {
             if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
             Host.Start(Host.Layout(Dir));
-            Ours = Host.WaitForRegistration();
+            Host.WaitForRegistration();
         }
+
+        /// <summary>改配置文件里 [section] 下的 key。</summary>
+        public static void SetConfig(string section, string key, string value)
+        {
+            string[] lines = File.ReadAllLines(Config);
+            string current = "";
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].StartsWith("[")) current = lines[i].Trim('[', ']');
+                else if (current == section && lines[i].StartsWith(key + " =")) lines[i] = key + " = " + value;
+            }
+            File.WriteAllLines(Config, lines);
+        }
+
+        /// <summary>下一次启动：新的插件实例，Awake 重新读配置；register 时再跑到注册完成。</summary>
+        public static SeldarixPlugin Restart(bool register = false)
+        {
+            var go = new GameObject("restart");
+            var plugin = go.AddComponent<SeldarixPlugin>();
+            if (!register) { UnityEngine.Object.DestroyImmediate(go); return plugin; }
+            UnitBlueprint old = Ours;
+            for (int i = 0; i < 100 && ReferenceEquals(Ours, old); i++) EngineLoop.Frame(Host.FrameTime);
+            UnityEngine.Object.DestroyImmediate(go);
+            return plugin;
+        }
+
+        public static void SetStatic(Type type, string field, object value) =>
+            type.GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, value);
 
         public static string Log => File.ReadAllText(Path.Combine(Dir, "BepInEx", "LogOutput.log"));
 
