@@ -478,9 +478,9 @@ namespace BrivaTix
             {
                 Rigidbody r = bs[i];
                 if (r == null) continue;
-                // Each body keeps its offset from the old main position. A NaN offset collapses
-                // that body onto the spot.
-                Vector3 offset = r.position - old;
+                // Each body keeps its offset from the main body, which the transform move above has
+                // dragged along with it. A NaN offset collapses that body onto the spot.
+                Vector3 offset = r.position - main.position;
                 if (float.IsNaN(offset.x) || float.IsNaN(offset.y) || float.IsNaN(offset.z)) offset = Vector3.zero;
                 r.position = spot + offset;
             }
