@@ -69,7 +69,6 @@ namespace UnityEngine
 
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class TrailRenderer : Renderer
@@ -82,7 +81,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Mesh : Object
@@ -159,7 +157,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetFloat(string name, float value) { floats[name] = value; }
-        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
     }
 
     public class Texture : Object
@@ -181,7 +178,6 @@ namespace UnityEngine
 
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color32[w * h]; }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -208,13 +204,11 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 
@@ -254,12 +248,6 @@ namespace UnityEngine
         public bool SetData(float[] d, int offsetSamples)
         {
             Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -54,10 +54,6 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
-        public string Description { get; internal set; }
-        public T DefaultValue { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -68,8 +64,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> written = new Dictionary<(string, string), string>();
         private readonly List<(string Section, string Key, string Description, string Type, string Default, Func<string> Value)> entries
             = new List<(string, string, string, string, string, Func<string>)>();
-
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -88,7 +82,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
+            var e = new ConfigEntry<T> { Value = defaultValue };
             if (written.TryGetValue((section, key), out string text))
             {
                 try { e.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }

@@ -25,6 +25,7 @@ namespace BrivaTix.Tests
             if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
             Host.Start(Host.Layout(Dir));
             Host.WaitForRegistration();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Dir, true);
         }
 
         /// <summary>改配置文件里 [section] 下的 key。</summary>

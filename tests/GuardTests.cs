@@ -218,7 +218,6 @@ namespace BrivaTix.Tests
             mode.DecideWinner(Team.Red, "Red");
             Assert.Equal("67", mode.WinnerMessage);
 
-            ((UnitCreatorGameMode)mode).OnUnitDied(me);
             mode.ResetWinner();
             ((UnitCreatorGameMode)mode).OnUnitDied(me);
             Assert.Null(mode.Winner);
