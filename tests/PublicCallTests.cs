@@ -10,8 +10,10 @@ namespace BrivaTix.Tests
     /// <summary>J15 公开的静态调用：规则和出错路径。</summary>
     public class PublicCallTests
     {
+#pragma warning disable CS0414 // 只让反射去找
         private class Base { private int hidden = 7; private string Hello(string who) => "hi " + who; }
         private class Derived : Base { public float speed = 2f; }
+#pragma warning restore CS0414
 
         [Fact]
         public void ReflectReadsWritesAndInvokesByName()
