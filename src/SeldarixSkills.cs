@@ -106,13 +106,8 @@ namespace BrivaTix
 
         public static void Cleanup()
         {
+            // 飞弹的目标没了由 TickOrbs 当帧收掉
             sucked.RemoveAll(Gone);
-            for (int i = orbs.Count - 1; i >= 0; i--)
-            {
-                if (orbs[i].Go != null && (orbs[i].Sky || !Gone(orbs[i].Target))) continue;
-                if (orbs[i].Go != null) Object.Destroy(orbs[i].Go);
-                orbs.RemoveAt(i);
-            }
             if (SeldarixCheats.FirstOurs() == null) SeldarixReaper.Destroy();
         }
 
