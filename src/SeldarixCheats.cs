@@ -472,15 +472,17 @@ namespace BrivaTix
             Vector3 spot;
             if (!safeSpot.TryGetValue(u.GetInstanceID(), out spot)) spot = new Vector3(0f, 20f, 0f);
             spot.y += 1.5f;
-            u.transform.position = spot;
+            // Each body keeps its offset from the old main position. A NaN offset collapses
+            // that body onto the spot. Offsets are recorded before the transform moves, as in Shift.
             Rigidbody[] bs = Bodies(u);
+            before.Clear();
+            for (int i = 0; i < bs.Length; i++) before.Add(bs[i] != null ? bs[i].position - old : Vector3.zero);
+            u.transform.position = spot;
             for (int i = 0; i < bs.Length; i++)
             {
                 Rigidbody r = bs[i];
                 if (r == null) continue;
-                // Each body keeps its offset from the main body, which the transform move above has
-                // dragged along with it. A NaN offset collapses that body onto the spot.
-                Vector3 offset = r.position - main.position;
+                Vector3 offset = before[i];
                 if (float.IsNaN(offset.x) || float.IsNaN(offset.y) || float.IsNaN(offset.z)) offset = Vector3.zero;
                 r.position = spot + offset;
             }

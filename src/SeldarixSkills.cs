@@ -247,6 +247,7 @@ namespace BrivaTix
                 d.y = 0f;
                 if (d.magnitude >= SeldarixCheats.KeepOutRange) continue;
                 e.Team = me.Team;
+                SeldarixCheats.Enemies().Remove(e);
                 e.data.movementSpeedMultiplier *= InfectSpeed;
                 RandomEffect(SeldarixCheats.Pos(e));
                 infected++;

@@ -211,7 +211,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false)
+        {
+            // 调用它的对象本身总被搜索，不论是否激活；includeInactive 只管子对象
+            T own = GetComponent<T>();
+            return own != null || !active && !includeInactive ? own : GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();

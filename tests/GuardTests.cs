@@ -196,9 +196,11 @@ namespace BrivaTix.Tests
         {
             Unit me = Calm();
             Vector3 spot = SeldarixCheats.Pos(me);
+            Vector3 torso = me.data.torso.position - me.data.mainRig.position;
             SeldarixCheats.Shift(me, new Vector3(0f, -600f, 0f));
             Host.Frames(0.02f);
             Assert.Equal(spot + Vector3.up * 1.5f, SeldarixCheats.Pos(me));
+            Assert.Equal(0f, (me.data.torso.position - me.data.mainRig.position - torso).magnitude, 3);
             me.data.mainRig.position = new Vector3(float.NaN, 0f, 0f);
             Host.Frames(0.02f);
             Assert.Equal(spot + Vector3.up * 3f, SeldarixCheats.Pos(me));

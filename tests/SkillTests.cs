@@ -91,6 +91,7 @@ namespace BrivaTix.Tests
             Assert.All(foes, u => Assert.Equal(Team.Red, u.Team));
             Assert.All(foes, u => Assert.Equal(13f, u.data.movementSpeedMultiplier));
             Assert.All(foes, u => Assert.True(SeldarixCheats.IsAlly(u)));
+            Assert.Empty(foes.Intersect(SeldarixCheats.Enemies()));
         }
 
         [Fact]

@@ -165,11 +165,19 @@ namespace BrivaTix.Tests
         {
             Assert.Equal(SeldarixPlugin.ZeusVocalRef, SeldarixReflect.Get<string>(Game.Ours, "vocalRef"));
             Assert.Equal(SeldarixPlugin.ZeusDeathCategory, SeldarixReflect.Get<AudioPathData>(Game.Ours, "deathPathData").Category);
+            UnitSounds placed = Game.Field().GetComponent<UnitSounds>();
+            Assert.Equal(SeldarixPlugin.ZeusVocalCategory, placed.VocalPathData.Category);
+            Assert.Equal(SeldarixPlugin.ZeusDeathCategory, placed.DeathPathData.Category);
             try
             {
                 Game.SetConfig("音效", "来源", "无尽深渊");
+                Game.SetConfig("音效", "音调", "0.8");
                 Game.Restart(register: true);
                 Assert.Null(SeldarixReflect.Get<string>(Game.Ours, "vocalRef"));
+                placed = Game.Field().GetComponent<UnitSounds>();
+                Assert.Equal(("Seldarix", "AbyssRoar"), (placed.VocalPathData.Category, placed.VocalPathData.Effect));
+                Assert.Equal(("Seldarix", "AbyssDeath"), (placed.DeathPathData.Category, placed.DeathPathData.Effect));
+                Assert.Equal(0.8f, placed.Pitch);
                 Assert.Equal("AbyssRoar", SeldarixReflect.Get<AudioPathData>(Game.Ours, "vocalPathData").Effect);
                 Assert.Equal("AbyssDeath", SeldarixReflect.Get<AudioPathData>(Game.Ours, "deathPathData").Effect);
                 SoundBank bank = SLMA.s.GetField<SoundPlayer>(ServiceLocator.GetService<SoundPlayer>(), "soundBank") as SoundBank;
@@ -184,6 +192,8 @@ namespace BrivaTix.Tests
             finally
             {
                 Game.SetConfig("音效", "来源", "宙斯");
+                Game.SetConfig("音效", "音调", "1");
+                Game.Clear();
                 Game.Restart(register: true);
             }
         }
