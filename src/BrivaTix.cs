@@ -281,6 +281,7 @@ namespace BrivaTix
         private float timer;
         private int count;
         private static Texture2D glowTex;
+        private static Material glowMat;
 
         private class Wheel
         {
@@ -554,9 +555,9 @@ namespace BrivaTix
             for (int i = 0; i < dashCount; i++)
             {
                 float a1 = (i / (float)dashCount) * Mathf.PI * 2f;
-                // dashLength is a fraction of a full turn, so 0.15 gives a chord spanning 54°. 32
-                // dashes start every 11.25°.
-                float a2 = a1 + dashLength * Mathf.PI * 2f;
+                // dashLength is a fraction of r, as runeLength is, so 0.15 gives a chord spanning
+                // 0.15 rad (about 8.6°). 32 dashes start every 11.25°, which leaves a gap.
+                float a2 = a1 + dashLength;
                 var line = NewLine(group.transform, "Dash_" + i);
                 line.startColor = color; line.endColor = new Color(color.r, color.g, color.b, color.a * 0.4f);
                 line.startWidth = 0.07f * r; line.endWidth = 0.07f * r;
@@ -684,7 +685,9 @@ namespace BrivaTix
             Shader sh = Shader.Find("Sprites/Default");
             if (sh == null) return;
 
-            var mat = new Material(sh);
+            // 所有光晕共用一份材质，不再每个魔法阵新建一份
+            if (glowMat == null) glowMat = new Material(sh);
+            var mat = glowMat;
             mat.hideFlags = HideFlags.DontSave;
             mat.color = color;
             mat.mainTexture = GlowTexture();

@@ -72,27 +72,32 @@ namespace BrivaTix
                 throw new NotSupportedException("只支持 16-bit PCM，实际 " + nBitsPerSample);
 
             int dataChunkOffset = FindAudioDataChunkOffset(wavFile);
+            // The data chunk ends at its size field, so a chunk after it is not read as sound. A
+            // size that is not positive or runs past the file falls back to the file's end.
+            int dataSize = BitConverter.ToInt32(wavFile, dataChunkOffset - 4);
+            int dataEnd = dataSize > 0 && dataSize <= wavFile.Length - dataChunkOffset ? dataChunkOffset + dataSize : wavFile.Length;
 
             int bytesPerFrame = (nBitsPerSample / 8) * nChannels;
             // For example, 16-bit stereo gives 4 bytes per frame, so 88200 data bytes make 22050
             // frames, which is 0.5 s at 44100 Hz.
-            int frameCount = (wavFile.Length - dataChunkOffset) / bytesPerFrame;
+            int frameCount = (dataEnd - dataChunkOffset) / bytesPerFrame;
 
             var audioDatas = new float[frameCount];
 
             int i = 0;
-            for (int byteIndex = dataChunkOffset; byteIndex + 1 < wavFile.Length; byteIndex += 2)
+            // One whole frame per step; bytes left over after the last whole frame are skipped.
+            for (int byteIndex = dataChunkOffset; i < frameCount; byteIndex += bytesPerFrame)
             {
                 short sourceData = BitConverter.ToInt16(wavFile, byteIndex);
                 // This scales to [-1, 1). For example, -32768 becomes -1.0 and 16384 becomes 0.5.
                 float normalData = sourceData / 32768f;
 
-                // Two channels are averaged into one sample. For example, 0.5 and -0.5 give 0.
+                // The first two channels are averaged into one sample, and any further channels of
+                // the frame are skipped. For example, 0.5 and -0.5 give 0.
                 if (nChannels > 1 && byteIndex + 3 < wavFile.Length)
                 {
                     short secondChannel = BitConverter.ToInt16(wavFile, byteIndex + 2);
                     normalData = (sourceData / 32768f + secondChannel / 32768f) * 0.5f;
-                    byteIndex += 2;
                 }
 
                 audioDatas[i++] = normalData;

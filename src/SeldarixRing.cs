@@ -226,7 +226,13 @@ namespace BrivaTix
                 tex.filterMode = FilterMode.Bilinear;
                 if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path)))
                 {
-                    SeldarixPlugin.Log.LogWarning($"圆环贴图解不开：{path}");
+                    // 解不开的贴图当场销毁，警告只报一次
+                    Object.Destroy(tex);
+                    if (!complained)
+                    {
+                        complained = true;
+                        SeldarixPlugin.Log.LogWarning($"圆环贴图解不开：{path}");
+                    }
                     return null;
                 }
                 tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);

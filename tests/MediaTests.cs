@@ -181,6 +181,18 @@ namespace BrivaTix.Tests
             Host.Frames(1f);
             Assert.Empty(Rings());
             Assert.Equal(before + 1, Game.LogCount("没找到圆环贴图"));
+
+            Game.SetStatic(typeof(SeldarixRing), "complained", false);
+            string bad = Path.Combine(Game.Plugins, "assets", "tex", "bad.png");
+            File.WriteAllText(bad, "not a png");
+            SeldarixRing.TextureFile = "assets/tex/bad.png";
+            int textures = Resources.FindObjectsOfTypeAll<Texture2D>().Length;
+            before = Game.LogCount("圆环贴图解不开");
+            Host.Frames(1f);
+            File.Delete(bad);
+            Assert.Empty(Rings());
+            Assert.Equal(before + 1, Game.LogCount("圆环贴图解不开"));
+            Assert.Equal(textures, Resources.FindObjectsOfTypeAll<Texture2D>().Length);
             Game.SetStatic(typeof(SeldarixRing), "complained", false);
         }
     }

@@ -44,6 +44,13 @@ namespace BrivaTix.Tests
             byte[] stereo = (byte[])wav.Clone();
             stereo[22] = 2;
             Assert.Equal((wav.Length - 44) / 4, SeldarixAudio.AudioClipFromWAVBytes(stereo).samples);
+            stereo[22] = 4;
+            Assert.Equal((wav.Length - 44) / 8, SeldarixAudio.AudioClipFromWAVBytes(stereo).samples);
+            byte[] odd = wav.Take(44 + 4 * 10 + 2).ToArray();
+            odd[22] = 2;
+            Assert.Equal(10, SeldarixAudio.AudioClipFromWAVBytes(odd).samples);
+            byte[] tail = wav.Concat(new byte[] { 76, 73, 83, 84, 4, 0, 0, 0, 255, 127, 255, 127 }).ToArray();
+            Assert.Equal(clip.samples, SeldarixAudio.AudioClipFromWAVBytes(tail).samples);
 
             byte[] eight = (byte[])wav.Clone();
             eight[34] = 8;
