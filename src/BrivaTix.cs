@@ -342,7 +342,7 @@ namespace BrivaTix
             {
                 if (u == null || u.unitBlueprint == null) continue;
                 // The match is an exact comparison on the blueprint name.
-                if (u.unitBlueprint.Name != "怨念V2") continue;
+                if (u.unitBlueprint.Name != SeldarixPlugin.UnitName) continue;
 
                 // Health is applied before the duplicate-wheel check. Because of the lock set, it
                 // still happens only once per unit.
@@ -368,8 +368,8 @@ namespace BrivaTix
             // Add returns false for an instance ID already handled. Health is set once per unit
             // and not topped up after damage. Entries are never removed.
             if (!locked.Add(u.GetInstanceID())) return;
-            u.data.maxHealth = 1000000000f;
-            u.data.health = 1000000000f;
+            u.data.maxHealth = SeldarixPlugin.UnitHealth;
+            u.data.health = SeldarixPlugin.UnitHealth;
         }
 
         private Wheel Build(Unit u, Transform attach)

@@ -126,7 +126,7 @@ namespace BrivaTix
             // This is also reached when the request failed.
             if (source.clip == null)
             {
-                var wav = SeldarixResources.Read("BrivaTix.Assets.bgm.wav");
+                var wav = SeldarixResources.Read(SeldarixResources.ResBgm);
                 // A RIFF WAV header takes 44 bytes, so a file of that size or smaller holds no
                 // samples.
                 if (wav != null && wav.Length > 44)
@@ -174,7 +174,7 @@ namespace BrivaTix
             foreach (var x in new[] { ".ogg", ".mp3", ".wav" })
                 if (File.Exists(direct + x)) return direct + x;
             // This is tried even when BgmFile names some other file.
-            string sub = Path.Combine(dir, "seldarix", "bgm.ogg");
+            string sub = Path.Combine(dir, SeldarixResources.Folder, "bgm.ogg");
             if (File.Exists(sub)) return sub;
             return null;
         }
@@ -182,7 +182,7 @@ namespace BrivaTix
         /// <summary>外部文件不存在 → DLL 自带的 OGG 写到临时目录，照常走文件路径加载</summary>
         private static string UnpackEmbeddedOgg()
         {
-            var ogg = SeldarixResources.Read("BrivaTix.Assets.bgm.ogg");
+            var ogg = SeldarixResources.Read(SeldarixResources.ResBgmOgg);
             // Under 64 bytes counts as no embedded OGG.
             if (ogg == null || ogg.Length < 64) return null;
             try

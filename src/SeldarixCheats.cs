@@ -69,7 +69,7 @@ namespace BrivaTix
         {
             // Any unit whose blueprint has this name counts as ours.
             return u != null && u.unitBlueprint != null
-                && u.unitBlueprint.Name == "怨念V2";
+                && u.unitBlueprint.Name == SeldarixPlugin.UnitName;
         }
 
         public static Unit FirstOurs()
@@ -354,7 +354,7 @@ namespace BrivaTix
             DataHandler d = u.data;
             if (d == null) return;
             if (d.Dead) d.Dead = false;
-            d.maxHealth = 1e9f;
+            d.maxHealth = SeldarixPlugin.UnitHealth;
             d.health = d.maxHealth;
             Eyes(u);
         }

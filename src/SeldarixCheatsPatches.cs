@@ -23,7 +23,7 @@ namespace BrivaTix
             timer -= Time.deltaTime;
             // The timer is reset rather than decremented by 0.5, so a frame longer than half a
             // second still triggers only one Scan.
-            if (timer <= 0f) { timer = 0.5f; SeldarixCheats.Scan(); }
+            if (timer <= 0f) { timer = SeldarixCheats.ScanInterval; SeldarixCheats.Scan(); }
             SeldarixCheats.TickAll();
         }
     }

@@ -35,7 +35,7 @@ namespace BrivaTix
 
         public const float UnitHealth = 1000000000f;   // 十亿
         private const float UnitDamage = float.PositiveInfinity;  // ∞ 伤害
-        private const int UnitCost = -2147483648;      // int 最小值 = 花费 -2147483648 珊瑚点
+        private const int UnitCost = int.MinValue;      // int 最小值 = 花费 -2147483648 珊瑚点
         private const float UnitSize = 1.3f;           // 体型乘点 1.3倍
         // -----------------------------------------------
 
@@ -366,8 +366,8 @@ namespace BrivaTix
                 // the type, Set returns false and the value is silently not applied.
                 SeldarixReflect.Set(blueprint, "vocalRef", null);
                 SeldarixReflect.Set(blueprint, "deathRef", null);
-                AudioPathData vp = new AudioPathData("Seldarix", "AbyssRoar", cfgPitch.Value, cfgVolume.Value);
-                AudioPathData dp = new AudioPathData("Seldarix", "AbyssDeath", cfgPitch.Value, cfgVolume.Value);
+                AudioPathData vp = new AudioPathData(SeldarixAudio.SoundCategory, SeldarixAudio.SoundRoar, cfgPitch.Value, cfgVolume.Value);
+                AudioPathData dp = new AudioPathData(SeldarixAudio.SoundCategory, SeldarixAudio.SoundDeath, cfgPitch.Value, cfgVolume.Value);
                 SeldarixReflect.Set(blueprint, "vocalPathData", vp);
                 SeldarixReflect.Set(blueprint, "deathPathData", dp);
                 if (us != null)
@@ -426,12 +426,12 @@ namespace BrivaTix
             if (db == null) return null;
             // The lookup is by id in local content first. User content is searched by name only if
             // that lookup misses.
-            UnitBlueprint u = db.GetUnitBlueprint(new DatabaseID(DatabaseID._LOCAL_CONTENT, 1585306391));
+            UnitBlueprint u = db.GetUnitBlueprint(new DatabaseID(DatabaseID._LOCAL_CONTENT, SeldarixClothes.DarkUnitLocalId));
             if (u != null) return u;
             IEnumerable<UnitBlueprint> all = db.UserContentDatabase.GetUnitBlueprints();
             if (all == null) return null;
             foreach (UnitBlueprint ub in all)
-                if (ub != null && ub.Name == "黑暗") return ub;
+                if (ub != null && ub.Name == SeldarixClothes.UnitDisplayName) return ub;
             return null;
         }
 
@@ -549,10 +549,10 @@ namespace BrivaTix
                 string d = Dir();
                 if (!Directory.Exists(d)) Directory.CreateDirectory(d);
                 int n = 0;
-                n += Dump("BrivaTix.Assets.clothes.txt", ClothesPath());
-                n += Dump("BrivaTix.Assets.dark.unit", UnitPath());
-                n += Dump("BrivaTix.Assets.unit_icon.png", UnitIconPath());
-                n += Dump("BrivaTix.Assets.faction_icon.png", FactionIconPath());
+                n += Dump(SeldarixClothes.ResClothes, ClothesPath());
+                n += Dump(SeldarixClothes.ResUnit, UnitPath());
+                n += Dump(SeldarixAssets.ResUnitIcon, UnitIconPath());
+                n += Dump(SeldarixAssets.ResFactionIcon, FactionIconPath());
                 // Only the .ogg is written to disk. ResBgm is not extracted here.
                 n += Dump(ResBgmOgg, BgmOggPath());
                 string readme = Path.Combine(d, "readme.txt");
