@@ -403,7 +403,7 @@ namespace BrivaTix
             float r = Radius;
 
             // ---- 外圈：亮红圆环（多层叠加） ----
-            CreateRing(w, go.transform, r, OuterRed, PulseAmount, 96, OuterSpeed, "RingOuter");
+            CreateRing(w, go.transform, r, OuterRed, 0.12f, 96, OuterSpeed, "RingOuter");
 
             // 外圈深红圆环（稍细一点，和亮红双层）
             CreateRing(w, go.transform, r * 0.96f, OuterRedDeep, 0.05f, 96, OuterSpeed, "RingOuterDeep");
@@ -412,7 +412,7 @@ namespace BrivaTix
             CreateRing(w, go.transform, r * 1.04f, OuterRed, 0.02f, 96, OuterSpeed, "RingOuterThin");
 
             // ---- 外圈齿轮状尖刺（24个，简约黑红） ----
-            CreateGearTeeth(w, go.transform, r * 1.08f, OuterRed, 24, OuterSpeed, PulseAmount);
+            CreateGearTeeth(w, go.transform, r * 1.08f, OuterRed, 24, OuterSpeed, 0.12f);
 
             // ---- 中间虚线深红环 ----
             CreateDashedRing(w, go.transform, r * 0.82f, OuterRedDeep, 32, 0.15f, MidSpeed);

@@ -264,9 +264,9 @@ namespace BrivaTix
         {
             Vector3 from = u.data.mainRig != null ? u.data.mainRig.position : u.transform.position;
             Vector3 endp = new Vector3(from.x, from.y - 1f, from.z);
-            // The ray starts 1.5 above the body, reusing ExpansionEnd, and reaches 12 down. With
-            // no usable hit, the ring sits 1 below the body.
-            Vector3 start = new Vector3(from.x, from.y + ExpansionEnd, from.z);
+            // The ray starts 1.5 above the body and reaches 12 down. With no usable hit, the ring
+            // sits 1 below the body.
+            Vector3 start = new Vector3(from.x, from.y + 1.5f, from.z);
 
             int n = Physics.RaycastNonAlloc(start, Vector3.down, hits, 12f, ~0, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
