@@ -22,12 +22,12 @@ namespace BrivaTix
         // ==================== 通用读取接口 ====================
 
         /// <summary>按内嵌资源路径读取</summary>
-        public static Texture2D LoadTextureAsset(string classPath)
+        public static Texture2D LoadTextureAsset(string resourcePath)
         {
             // A destroyed Unity texture compares equal to null, so a cached entry that was
             // destroyed is decoded again instead of being returned.
-            if (textureCache.TryGetValue(classPath, out var cached) && cached != null) return cached;
-            byte[] bytes = ReadManifestBytes(classPath);
+            if (textureCache.TryGetValue(resourcePath, out var cached) && cached != null) return cached;
+            byte[] bytes = ReadManifestBytes(resourcePath);
             if (bytes == null) return null;
             // The 2x2 size is only a placeholder, because LoadImage resizes the texture to the
             // decoded image.
@@ -44,27 +44,27 @@ namespace BrivaTix
             catch (Exception ex)
             {
                 UnityEngine.Object.DestroyImmediate(tex);
-                SeldarixPlugin.Log.LogError($"[彩色的] 图标解码失败: {classPath} -> {ex.Message}");
+                SeldarixPlugin.Log.LogError($"[彩色的] 图标解码失败: {resourcePath} -> {ex.Message}");
                 return null;
             }
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
             // Only successful decodes are cached, so a missing or bad resource is read, and its
             // error logged, again on every call.
-            textureCache[classPath] = tex;
+            textureCache[resourcePath] = tex;
             return tex;
         }
 
-        public static Sprite LoadTextureAssetAsSprite(string classPath, Vector2? pivot = null, float ppu = 100f)
+        public static Sprite LoadTextureAssetAsSprite(string resourcePath, Vector2? pivot = null, float ppu = 100f)
         {
             if (!pivot.HasValue) pivot = new Vector2(0.5f, 0.5f);
             // The cache key is the resource path alone, so the pivot and ppu of the first call
             // stick for all later calls.
-            if (spriteCache.TryGetValue(classPath, out var cached) && cached != null) return cached;
-            var tex = LoadTextureAsset(classPath);
+            if (spriteCache.TryGetValue(resourcePath, out var cached) && cached != null) return cached;
+            var tex = LoadTextureAsset(resourcePath);
             if (tex == null) return null;
             var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), pivot.Value, ppu, 0, SpriteMeshType.FullRect);
-            spriteCache[classPath] = sprite;
+            spriteCache[resourcePath] = sprite;
             return sprite;
         }
 
@@ -134,15 +134,15 @@ namespace BrivaTix
 
         // ==================== 底层：读嵌入资源 ====================
 
-        private static byte[] ReadManifestBytes(string classPath)
+        private static byte[] ReadManifestBytes(string resourcePath)
         {
             try
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(classPath))
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
                 {
                     if (stream == null)
                     {
-                        SeldarixPlugin.Log.LogError($"[彩色的] 找不到内置资源: {classPath}");
+                        SeldarixPlugin.Log.LogError($"[彩色的] 找不到内置资源: {resourcePath}");
                         return null;
                     }
                     // Read may return fewer bytes than asked for, hence the loop. If the stream
@@ -161,7 +161,7 @@ namespace BrivaTix
             }
             catch (Exception ex)
             {
-                SeldarixPlugin.Log.LogError($"[彩色的] 读取内置资源异常: {classPath} -> {ex.Message}");
+                SeldarixPlugin.Log.LogError($"[彩色的] 读取内置资源异常: {resourcePath} -> {ex.Message}");
                 return null;
             }
         }

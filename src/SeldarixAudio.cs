@@ -28,27 +28,27 @@ namespace BrivaTix
         private static bool injected;
 
         // 从 DLL 内置资源加载一个音效（得到 AudioClip）
-        public static AudioClip LoadSoundAsset(string classPath)
+        public static AudioClip LoadSoundAsset(string resourcePath)
         {
             // 先看缓存
             AudioClip cached;
             // A clip Unity has destroyed compares equal to null, so it is loaded again.
-            if (clipCache.TryGetValue(classPath, out cached) && cached != null) return cached;
+            if (clipCache.TryGetValue(resourcePath, out cached) && cached != null) return cached;
 
-            byte[] data = ReadManifestBytes(classPath);
+            byte[] data = ReadManifestBytes(resourcePath);
             if (data == null) return null;
 
             AudioClip clip;
-            try { clip = AudioClipFromWAVBytes(data, classPath); }
+            try { clip = AudioClipFromWAVBytes(data, resourcePath); }
             catch (Exception e)
             {
-                SeldarixPlugin.Log.LogError($"[彩色的] 音效解析失败: {classPath} -> {e.Message}");
+                SeldarixPlugin.Log.LogError($"[彩色的] 音效解析失败: {resourcePath} -> {e.Message}");
                 return null;
             }
 
             // Only successful loads are cached. A missing resource or a decode failure is retried
             // on the next call.
-            if (clip != null) clipCache[classPath] = clip;
+            if (clip != null) clipCache[resourcePath] = clip;
             return clip;
         }
 
@@ -252,15 +252,15 @@ namespace BrivaTix
         }
 
         // 从 DLL 内嵌资源读字节
-        private static byte[] ReadManifestBytes(string classPath)
+        private static byte[] ReadManifestBytes(string resourcePath)
         {
             try
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(classPath))
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
                 {
                     if (stream == null)
                     {
-                        SeldarixPlugin.Log.LogError($"[彩色的] 找不到内置音效资源: {classPath}");
+                        SeldarixPlugin.Log.LogError($"[彩色的] 找不到内置音效资源: {resourcePath}");
                         return null;
                     }
                     byte[] data = new byte[stream.Length];
@@ -279,7 +279,7 @@ namespace BrivaTix
             }
             catch (Exception e)
             {
-                SeldarixPlugin.Log.LogError($"[彩色的] 读取内置音效异常: {classPath} -> {e.Message}");
+                SeldarixPlugin.Log.LogError($"[彩色的] 读取内置音效异常: {resourcePath} -> {e.Message}");
                 return null;
             }
         }

@@ -65,10 +65,10 @@ namespace BrivaTix
             if (scanTimer <= 0f)
             {
                 scanTimer = Rescan;
-                bool in_game = false;
+                bool inGame = false;
                 // An exception from the check counts as not in a match.
-                try { in_game = SeldarixCheats.FirstOurs() != null; } catch { }
-                SetPlaying(SeldarixPlugin.BgmEnabled && in_game);
+                try { inGame = SeldarixCheats.FirstOurs() != null; } catch { }
+                SetPlaying(SeldarixPlugin.BgmEnabled && inGame);
             }
             if (!want) return;
             source.volume = SeldarixPlugin.BgmVolume;

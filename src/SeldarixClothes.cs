@@ -351,7 +351,7 @@ namespace BrivaTix
             Dictionary<DatabaseID, GameObject> propDb = GetPropDatabase(db);
             GameObject[] nativeProps = GetNativeProps(nativeBp);
 
-            List<GameObject> props2 = new List<GameObject>();
+            List<GameObject> propObjects = new List<GameObject>();
             List<PropItemData> datas = new List<PropItemData>();
             List<DatabaseID> ids = new List<DatabaseID>();
             List<string> missing = new List<string>();
@@ -363,12 +363,12 @@ namespace BrivaTix
                 // m_propDatabaseIds is built from the full config list, not from what ends up in
                 // m_props.
                 ids.Add(id);
-                // i is the position in the config list, not in props2, so the native-blueprint
+                // i is the position in the config list, not in propObjects, so the native-blueprint
                 // fallback compares the same slot even after earlier pieces were skipped.
                 GameObject go = ResolveGameObject(db, propDb, id, nativeProps, i);
                 if (go == null) { missing.Add(DescribeCloth(p)); continue; }
 
-                props2.Add(go);
+                propObjects.Add(go);
 
                 PropItemData d = new PropItemData();
                 d.m_positionOffset = p.PositionOffset;
@@ -381,14 +381,14 @@ namespace BrivaTix
                 datas.Add(d);
             }
 
-            bp.m_props = props2.ToArray();
+            bp.m_props = propObjects.ToArray();
             bp.m_propData = datas.ToArray();
             SeldarixReflect.Set(bp, "m_propDatabaseIds", ids.ToArray());
 
-            SeldarixPlugin.Log.LogInfo("服装 " + props2.Count + "/" + props.Count + " 件");
+            SeldarixPlugin.Log.LogInfo("服装 " + propObjects.Count + "/" + props.Count + " 件");
             if (missing.Count > 0)
                 SeldarixPlugin.Log.LogWarning("缺 " + missing.Count + " 件: " + string.Join(", ", missing.ToArray()));
-            return props2.Count;
+            return propObjects.Count;
         }
 
         static GameObject ResolveGameObject(ContentDatabase db,
@@ -598,10 +598,10 @@ namespace BrivaTix
             return -1;
         }
 
-        static string ReadManifestText(string classPath)
+        static string ReadManifestText(string resourcePath)
         {
             // Returns null when the assembly has no resource with this exact name.
-            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(classPath))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourcePath))
             {
                 if (stream == null) return null;
                 using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8))
