@@ -687,11 +687,10 @@ namespace BrivaTix
 
             // 所有光晕共用一份材质，不再每个魔法阵新建一份
             if (glowMat == null) glowMat = new Material(sh);
-            var mat = glowMat;
-            mat.hideFlags = HideFlags.DontSave;
-            mat.color = color;
-            mat.mainTexture = GlowTexture();
-            mr.sharedMaterial = mat;
+            glowMat.hideFlags = HideFlags.DontSave;
+            glowMat.color = color;
+            glowMat.mainTexture = GlowTexture();
+            mr.sharedMaterial = glowMat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
             // sortingOrder orders this renderer against other transparent renderers that share its

@@ -117,7 +117,7 @@ namespace BrivaTix
                 {
                     source.clip = DownloadHandlerAudioClip.GetContent(req);
                     SeldarixPlugin.Log.LogInfo(embedded
-                        ? $"背景音乐（DLL 内置 OGG）: 猩红之王小曲 / 189 秒"
+                        ? "背景音乐（DLL 内置 OGG）: 猩红之王小曲 / 189 秒"
                         : $"背景音乐（外部文件）: {path}");
                 }
                 else SeldarixPlugin.Log.LogWarning($"读不到背景音乐 {path}: {req.error}");

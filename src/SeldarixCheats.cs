@@ -587,7 +587,7 @@ namespace BrivaTix
         // 高速飞来的非单位刚体：往远离它的一侧横跨一步
         private static void Dodge(Unit me)
         {
-            Vector3 center = Pos(me) + Vector3.up * 1f;
+            Vector3 center = Pos(me) + Vector3.up;
             int n = Physics.OverlapSphereNonAlloc(center, DodgeRange, hits, -1, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
@@ -754,13 +754,13 @@ namespace BrivaTix
                 for (int i = 0; i < n; i++)
                 {
                     System.Diagnostics.StackFrame sf = st.GetFrame(i);
-                    System.Reflection.MethodBase mb = (sf != null) ? sf.GetMethod() : null;
+                    MethodBase mb = (sf != null) ? sf.GetMethod() : null;
                     if (mb == null || mb.DeclaringType == null) continue;
                     string name = mb.DeclaringType.FullName;
                     if (string.IsNullOrEmpty(name)) continue;
                     for (int j = 0; j < playerRemoveMarkers.Length; j++)
                     {
-                        if (name.IndexOf(playerRemoveMarkers[j], System.StringComparison.Ordinal) >= 0)
+                        if (name.IndexOf(playerRemoveMarkers[j], StringComparison.Ordinal) >= 0)
                             return true;
                     }
                 }

@@ -63,7 +63,7 @@ namespace BrivaTix
         /// <summary>dark.unit 里 m_unitBase 的 Landfall.TABS.DatabaseID。</summary>
         static int unitBaseModId = -1, unitBaseId;
         static bool unitBaseParsed;
-        public static bool TryGetUnitBaseId(out Landfall.TABS.DatabaseID id)
+        public static bool TryGetUnitBaseId(out DatabaseID id)
         {
             if (!unitBaseParsed)
             {
@@ -89,7 +89,7 @@ namespace BrivaTix
                     }
                 }
             }
-            id = new Landfall.TABS.DatabaseID(unitBaseModId, unitBaseId);
+            id = new DatabaseID(unitBaseModId, unitBaseId);
             // Succeeds only when m_ID parsed as nonzero. If m_unitBase is found but has no
             // m_modID, the mod id becomes 0 rather than staying -1.
             return unitBaseId != 0;

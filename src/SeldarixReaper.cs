@@ -36,7 +36,7 @@ namespace BrivaTix
             Unit target = NearestEnemy(me);
             if (target == null) return;
             SeldarixSkills.Damage(target, 1e9f, me);
-            try { SeldarixSkills.RandomEffect(SeldarixCheats.Pos(target) + Vector3.up * 1f); } catch { }
+            try { SeldarixSkills.RandomEffect(SeldarixCheats.Pos(target) + Vector3.up); } catch { }
         }
 
 
