@@ -49,8 +49,8 @@ namespace BrivaTix
 
         private static Sprite sprite;
         /// <summary>
-        /// The missing-file warning and the sprite-creation warning share this flag, so at most one
-        /// of them is ever logged.
+        /// The missing-file, undecodable-texture and sprite-creation warnings share this flag
+        /// through WarnOnce, so at most one of them is ever logged.
         /// </summary>
         private static bool complained;
 
@@ -192,13 +192,17 @@ namespace BrivaTix
             }
             catch (Exception ex)
             {
-                if (!complained)
-                {
-                    complained = true;
-                    SeldarixPlugin.Log.LogWarning($"圆环精灵建不出来：{ex.Message}");
-                }
+                WarnOnce($"圆环精灵建不出来：{ex.Message}");
                 return false;
             }
+        }
+
+        // 三种失败共用一次警告
+        private static void WarnOnce(string msg)
+        {
+            if (complained) return;
+            complained = true;
+            SeldarixPlugin.Log.LogWarning(msg);
         }
 
         // 读不着就不装圆环
@@ -207,11 +211,7 @@ namespace BrivaTix
             string path = Resolve();
             if (path == null)
             {
-                if (!complained)
-                {
-                    complained = true;
-                    SeldarixPlugin.Log.LogWarning($"没找到圆环贴图：{Path.Combine(SeldarixPlugin.GameDir, "BepInEx", "plugins", TextureFile)}");
-                }
+                WarnOnce($"没找到圆环贴图：{Path.Combine(SeldarixPlugin.GameDir, "BepInEx", "plugins", TextureFile)}");
                 return null;
             }
             try
@@ -228,11 +228,7 @@ namespace BrivaTix
                 {
                     // 解不开的贴图当场销毁，警告只报一次
                     Object.Destroy(tex);
-                    if (!complained)
-                    {
-                        complained = true;
-                        SeldarixPlugin.Log.LogWarning($"圆环贴图解不开：{path}");
-                    }
+                    WarnOnce($"圆环贴图解不开：{path}");
                     return null;
                 }
                 tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);
