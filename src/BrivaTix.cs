@@ -686,10 +686,13 @@ namespace BrivaTix
             if (sh == null) return;
 
             // 所有光晕共用一份材质，不再每个魔法阵新建一份
-            if (glowMat == null) glowMat = new Material(sh);
-            glowMat.hideFlags = HideFlags.DontSave;
-            glowMat.color = color;
-            glowMat.mainTexture = GlowTexture();
+            if (glowMat == null)
+            {
+                glowMat = new Material(sh);
+                glowMat.hideFlags = HideFlags.DontSave;
+                glowMat.color = color;
+                glowMat.mainTexture = GlowTexture();
+            }
             mr.sharedMaterial = glowMat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;

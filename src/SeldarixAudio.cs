@@ -94,7 +94,7 @@ namespace BrivaTix
 
                 // The first two channels are averaged into one sample, and any further channels of
                 // the frame are skipped. For example, 0.5 and -0.5 give 0.
-                if (nChannels > 1 && byteIndex + 3 < wavFile.Length)
+                if (nChannels > 1)
                 {
                     short secondChannel = BitConverter.ToInt16(wavFile, byteIndex + 2);
                     normalData = (sourceData / 32768f + secondChannel / 32768f) * 0.5f;
